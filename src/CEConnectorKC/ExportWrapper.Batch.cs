@@ -2,11 +2,23 @@ using CECommon.Structures;
 using CEConnectorKC.Exceptions;
 using CEConnectorKC.Settings;
 using CEConnectorKC.Structures;
+using Newtonsoft.Json;
 
 namespace CEConnectorKC
 {
     partial class ExportWrapper
     {
+        // The settings KcExporter writes and reads with, on the other end of the pipes
+        private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings()
+        {
+            ReferenceLoopHandling = ReferenceLoopHandling.Serialize,
+            PreserveReferencesHandling = PreserveReferencesHandling.Objects,
+            DefaultValueHandling = DefaultValueHandling.Ignore,
+            ContractResolver = new CECommon.WritablePropertiesOnlyResolver(),
+            TypeNameHandling = TypeNameHandling.Auto,
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
+        };
+
         private int CreateBatch(KcBatchStruct batchStruct)
         {
             Kofax.AscentCaptureModule.BatchClass batchClass = m_oApp.BatchClasses[batchStruct.BatchClass];

@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text.Json;
+using Newtonsoft.Json;
 
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -97,7 +97,7 @@ namespace CEConnectorKC
         {
             try
             {
-                string serializedJson = JsonSerializer.Serialize(obj);
+                string serializedJson = JsonConvert.SerializeObject(obj, jsonSettings);
                 return serializedJson;
             }
             catch (Exception e)
@@ -110,7 +110,7 @@ namespace CEConnectorKC
         {
             try
             {
-                object o = JsonSerializer.Deserialize(jsonString, objectType);
+                object o = JsonConvert.DeserializeObject(jsonString, objectType, jsonSettings);
                 return o;
             }
             catch (Exception e)
@@ -142,7 +142,7 @@ namespace CEConnectorKC
                     } while (!temp.StartsWith("SYNC") && running);
                     while (running && clientIn.IsConnected)
                     {
-                        temp = sr.ReadLine();
+                        if ((temp = sr.ReadLine()) == null) break;
                         if (temp != null)
                         {
                             callback.Invoke(temp);
@@ -639,7 +639,7 @@ namespace CEConnectorKC
         {
             try
             {
-
+                batchStruct.StatsExportDocs = batchStruct.StatsExportDocsList;
                 if (batchTracker == null)
                 {
                     batchStruct.KCIsNewBatch = true;

@@ -235,7 +235,7 @@ namespace CEConnectorKC
                     };
                     pipeClient = new Process();
                     pipeClient.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
-                        , "KCExport\\CEConnectorKC.exe");
+                        , "KCExport", "CEConnectorKC.exe");
                     pipeClient.StartInfo.Arguments = StartPipeServer();
                     pipeClient.StartInfo.CreateNoWindow = true;
                     pipeClient.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -255,8 +255,7 @@ namespace CEConnectorKC
                 ssw = new System.IO.StreamWriter(outGoingServerPipe);
                 ssw.AutoFlush = true;
 
-                ssw.WriteLine("SYNC");
-                outGoingServerPipe.WaitForPipeDrain();
+                SendText("SYNC");
 
                 SendText("LoginToRuntimeSession" + "::" + username + "::" + password);
                 isr = new StreamReader(inComingServerPipe);
