@@ -120,6 +120,23 @@ namespace CEConnectorKC.Tests
             var e = Assert.ThrowsAny<Exception>(() => host.Execute(settings));
 
             Assert.Contains("Field 'Approver' does not exist in batch class 'Invoices'", e.Message);
+            Assert.Contains(host.Messages, p => p.Message == "Current batch contains only this message and will be deleted");
+            Assert.Empty(host.FiledBatches);
+        }
+
+        [Theory]
+        [InlineData("Receipts", null, "Batch class 'Receipts' does not exist")]
+        [InlineData("Invoices", "Supplier", "Folder class 'Supplier' does not exist in batch class 'Invoices'")]
+        public void ClassThatIsNotPublishedStopsTheExport(string batchClass, string folderClass, string message)
+        {
+            host.AddDocument(host.MakeFile("page.png", "red"));
+            var settings = Settings();
+            settings.BatchClass.Name = batchClass;
+            settings.FolderClass = folderClass == null ? null : new CEContentType(folderClass);
+
+            var e = Assert.ThrowsAny<Exception>(() => host.Execute(settings));
+
+            Assert.StartsWith(message, e.Message);
             Assert.Empty(host.FiledBatches);
         }
 
