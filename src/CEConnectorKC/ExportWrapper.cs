@@ -234,11 +234,15 @@ namespace CEConnectorKC
                                 logged = true;
                                 return new AuthenticationSettings();
                             }
+                            else
+                            {
+                                throw new Exception("Kofax Capture requires a login, but no user name is given");
+                            }
                         }
                         catch (Exception e)
                         {
                             tryCount++;
-                            if (tryCount == 3)
+                            if (tryCount == 3 || m_oLogin.RequiresLogin && Environment.UserInteractive)
                             {
                                 throw;
                             }
@@ -765,7 +769,7 @@ namespace CEConnectorKC
                         }
                         if (bStruct.KCLoosePages != null)
                         {
-                            foreach (int i in bStruct.KCLoosePages)
+                            foreach (int i in bStruct.KCLoosePages.OrderByDescending(p => p))
                             {
                                 SendText("Deleting imported documents '" + i + "'");
                                 Page docPage;

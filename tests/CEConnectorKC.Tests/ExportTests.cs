@@ -1,6 +1,8 @@
 using CECommon.Structures;
 using CEConnectorKC.Settings;
 using CEConnectorKC.Structures;
+using System.Diagnostics;
+using System.IO.Pipes;
 using System.Xml.Linq;
 using Xunit;
 
@@ -122,6 +124,53 @@ namespace CEConnectorKC.Tests
             Assert.Contains("Field 'Approver' does not exist in batch class 'Invoices'", e.Message);
             Assert.Contains(host.Messages, p => p.Message == "Current batch contains only this message and will be deleted");
             Assert.Empty(host.FiledBatches);
+        }
+
+        /// <summary>
+        /// Talks to the wrapper over its pipes with two messages a batch, so that the second message is appended
+        /// </summary>
+        [Fact]
+        public void RollbackOfAnAppendedMessageDeletesOnlyItsLoosePages()
+        {
+            var exporter = new KcExporter(host, 1, CancellationToken.None);
+            var settings = exporter.ObjectToString(Settings());
+            var first = host.MakeFile("first.png", "red");
+            using (var toWrapper = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable))
+            using (var fromWrapper = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
+            {
+                var wrapper = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "KCExport", "CEConnectorKC.exe"),
+                    toWrapper.GetClientHandleAsString() + ":::" + fromWrapper.GetClientHandleAsString()) { UseShellExecute = false });
+                toWrapper.DisposeLocalCopyOfClientHandle();
+                fromWrapper.DisposeLocalCopyOfClientHandle();
+                var writer = new StreamWriter(toWrapper) { AutoFlush = true };
+                var reader = new StreamReader(fromWrapper);
+                string Send(string command)
+                {
+                    writer.WriteLine(command);
+                    string line;
+                    do line = reader.ReadLine(); while (line.StartsWith("MSG:") && line != "MSG:OK");
+                    return line;
+                }
+                string Export(string file, params FieldLink[] fields)
+                {
+                    var docs = new List<StatsExportDoc> { new KcDocStruct(host.AddDocument(file)) };
+                    return Send("ExportBatch::2::" + settings + "::" + exporter.ObjectToString(new KcBatchStruct
+                    {
+                        StatsExportDocs = docs, StatsExportDocsList = docs, Fields = fields.ToList(),
+                        BatchClass = "Invoices", BatchName = "Scans", BatchNameNoCurrentDateTime = "SCANS",
+                    }));
+                }
+                writer.WriteLine("SYNC");
+                Send("LoginToRuntimeSession::operator::secret");
+                Assert.Equal("MSG:OK", Send("SetFields::" + Export(first) + "::" + settings));
+
+                var error = Send("SetFields::" + Export(host.MakeFile("second.tif", "green", "blue"), new FieldLink("Approver", "Ann")) + "::" + settings);
+
+                Assert.StartsWith("ERR:Field 'Approver' does not exist in batch class 'Invoices'", error);
+                writer.Close();
+                wrapper.WaitForExit();
+            }
+            Assert.Equal(new[] { first }, FiledBatch().Element("LoosePages").Elements("Page").Select(p => p.Attribute("File").Value));
         }
 
         [Theory]

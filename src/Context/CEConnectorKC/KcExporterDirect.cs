@@ -70,7 +70,7 @@ public sealed partial class KcExporterDirect : IActivity, IDisposable
                 {
                     foreach (var batchClass in BatchClassesCached)
                     {
-                        cachedDocumentClasses.AddRange(LoadDocumentClasses(batchClass));
+                        cachedDocumentClasses.AddRange(LoadDocumentClasses(batchClass) ?? new List<CEContentType>());
                     }
                 }
                 return cachedDocumentClasses;
@@ -177,11 +177,13 @@ public sealed partial class KcExporterDirect : IActivity, IDisposable
                             // dirty, but otherwise I'd have to go defensive everywhere (for people making the same rule twice)
                             return new AuthenticationSettings();
                         }
+                        else
+                            throw new Exception("Kofax Capture requires a login, but no user name is given");
                     }
                     catch (Exception)
                     {
                         count++;
-                        if (count == 3)
+                        if (count == 3 || m_oLogin.RequiresLogin && Environment.UserInteractive)
                             throw;
                     }
                 }
@@ -728,7 +730,7 @@ public sealed partial class KcExporterDirect : IActivity, IDisposable
                         }
                         if (bStruct.KCLoosePages != null)
                         {
-                            foreach (int pageIndex in bStruct.KCLoosePages)
+                            foreach (int pageIndex in bStruct.KCLoosePages.OrderByDescending(p => p))
                             {
                                 progress.Report(new ProgressMessage("Deleting imported documents '" + pageIndex.ToString() + "'", processId));
                                 var page = activeBatch.LoosePages[pageIndex];
