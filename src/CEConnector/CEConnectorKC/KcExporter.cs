@@ -1,4 +1,3 @@
-using static CEConnectorKC.KcExporter;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using E = CEConnectorKC.Settings;
+using CEConnectorKC.Settings;
 using CEConnectorKC.Structures;
 using CECommon.Interfaces;
 using CECommon.Structures;
@@ -44,8 +43,8 @@ namespace CEConnectorKC
             this.ct = ct;
         }
 
-        private List<E.CEContentType> cachedBatchClasses;
-        public List<E.CEContentType> BatchClassesCached
+        private List<CEContentType> cachedBatchClasses;
+        public List<CEContentType> BatchClassesCached
         {
             get
             {
@@ -56,14 +55,14 @@ namespace CEConnectorKC
             }
         }
 
-        private List<E.CEContentType> cachedDocumentClasses;
-        public List<E.CEContentType> DocumentClassesCached
+        private List<CEContentType> cachedDocumentClasses;
+        public List<CEContentType> DocumentClassesCached
         {
             get
             {
                 if (cachedDocumentClasses != null)
                     return cachedDocumentClasses;
-                cachedDocumentClasses = new List<E.CEContentType>();
+                cachedDocumentClasses = new List<CEContentType>();
                 if (BatchClassesCached != null)
                     foreach (var bc in BatchClassesCached)
                         cachedDocumentClasses.AddRange(LoadDocumentClasses(bc));
@@ -71,29 +70,29 @@ namespace CEConnectorKC
             }
         }
 
-        private List<E.CEContentType> cachedFormTypes;
-        public List<E.CEContentType> FormTypesCached
+        private List<CEContentType> cachedFormTypes;
+        public List<CEContentType> FormTypesCached
         {
             get
             {
                 if (cachedFormTypes != null)
                     return cachedFormTypes;
-                cachedFormTypes = new List<E.CEContentType>();
+                cachedFormTypes = new List<CEContentType>();
                 var docClasses = DocumentClassesCached.GroupBy(p => p.Name).Select(p => p.First());
                 foreach (var dc in docClasses)
-                    cachedFormTypes.AddRange(LoadFormTypes(dc.Parent as E.CEContentType, dc));
+                    cachedFormTypes.AddRange(LoadFormTypes(dc.Parent as CEContentType, dc));
                 return cachedFormTypes;
             }
         }
 
-        private List<E.CEContentType> cachedFolderClasses;
-        public List<E.CEContentType> FolderClassesCached
+        private List<CEContentType> cachedFolderClasses;
+        public List<CEContentType> FolderClassesCached
         {
             get
             {
                 if (cachedFolderClasses != null)
                     return cachedFolderClasses;
-                cachedFolderClasses = new List<E.CEContentType>();
+                cachedFolderClasses = new List<CEContentType>();
                 foreach (var bc in BatchClassesCached)
                     cachedFolderClasses.AddRange(LoadFolderClasses(bc));
                 return cachedFolderClasses;
@@ -109,7 +108,7 @@ namespace CEConnectorKC
         public bool Execute(IDocumentProcess docProcess, CECommon.Settings.SettingsProfile baseSettings,
             IFieldPopulator pop)
         {
-            var exportSettings = baseSettings as E.ExportSettings;
+            var exportSettings = baseSettings as ExportSettings;
             try
             {
                 if (exportSettings.ResponseTimeout > 0)
@@ -120,8 +119,8 @@ namespace CEConnectorKC
                     timer.Start();
                 }
 
-                var userName = (exportSettings.AuthenticationSettings as E.AuthenticationSettings).UserName;
-                var passWord = (exportSettings.AuthenticationSettings as E.AuthenticationSettings).PassWord;
+                var userName = (exportSettings.AuthenticationSettings as AuthenticationSettings).UserName;
+                var passWord = (exportSettings.AuthenticationSettings as AuthenticationSettings).PassWord;
                 LoginToRuntimeSession(userName, passWord);
 
                 var structGenerator = new StructGenerator(progress, processId, ct);
@@ -219,7 +218,7 @@ namespace CEConnectorKC
         /// <param name="username"> Login Username</param>
         /// <param name="password"> Login password</param>
         /// <returns>Object of Settings.AuthenticationSettings returned by the wrapper, or null if already running</returns>
-        public E.AuthenticationSettings LoginToRuntimeSession(string username, string password)
+        public AuthenticationSettings LoginToRuntimeSession(string username, string password)
         {
             if (!running)
             {
@@ -266,9 +265,9 @@ namespace CEConnectorKC
                     {
                         String temp;
                         temp = isr.ReadLine();
-                        objRes = HandleResponse<E.AuthenticationSettings>(temp);
+                        objRes = HandleResponse<AuthenticationSettings>(temp);
                         if (objRes != null)
-                            return objRes as E.AuthenticationSettings;
+                            return objRes as AuthenticationSettings;
                     }
                     else
                         throw new Exception("Invalid wrapper");
@@ -364,7 +363,7 @@ namespace CEConnectorKC
             return 5;
         }
 
-        public List<E.CEContentType> LoadBatchClasses()
+        public List<CEContentType> LoadBatchClasses()
         {
             SendText("LoadBatchClasses");
             object objRes = null;
@@ -374,9 +373,9 @@ namespace CEConnectorKC
                 {
                     String temp;
                     temp = isr.ReadLine();
-                    objRes = HandleResponse<List<E.CEContentType>>(temp);
+                    objRes = HandleResponse<List<CEContentType>>(temp);
                     if (objRes != null)
-                        return objRes as List<E.CEContentType>;
+                        return objRes as List<CEContentType>;
                 }
                 else
                     throw new Exception("Invalid wrapper");
@@ -384,7 +383,7 @@ namespace CEConnectorKC
             throw new Exception("Invalid wrapper");
         }
 
-        public List<E.CEContentType> LoadDocumentClasses(E.CEContentType batchClass)
+        public List<CEContentType> LoadDocumentClasses(CEContentType batchClass)
         {
             SendText("LoadDocumentClasses" + "::" + batchClass.Name);
             object objRes = null;
@@ -394,8 +393,8 @@ namespace CEConnectorKC
                 {
                     String temp;
                     temp = isr.ReadLine();
-                    objRes = HandleResponse<List<E.CEContentType>>(temp);
-                    var result = objRes as List<E.CEContentType>;
+                    objRes = HandleResponse<List<CEContentType>>(temp);
+                    var result = objRes as List<CEContentType>;
                     if (result != null)
                     {
                         foreach (var ct in result)
@@ -411,7 +410,7 @@ namespace CEConnectorKC
             throw new Exception("Invalid wrapper");
         }
 
-        public List<E.CEContentType> LoadFormTypes(E.CEContentType batchClass, E.CEContentType docClass)
+        public List<CEContentType> LoadFormTypes(CEContentType batchClass, CEContentType docClass)
         {
             SendText("LoadFormTypes" + "::" + batchClass.Name + "::" + docClass.Name);
             object objRes = null;
@@ -421,12 +420,12 @@ namespace CEConnectorKC
                 {
                     String temp;
                     temp = isr.ReadLine();
-                    objRes = HandleResponse<List<E.CEContentType>>(temp);
+                    objRes = HandleResponse<List<CEContentType>>(temp);
                     if (objRes != null)
                     {
-                        foreach (var ct in objRes as List<E.CEContentType>)
+                        foreach (var ct in objRes as List<CEContentType>)
                             ct.Parent = docClass;
-                        return objRes as List<E.CEContentType>;
+                        return objRes as List<CEContentType>;
                     }
                 }
                 else
@@ -435,7 +434,7 @@ namespace CEConnectorKC
             throw new Exception("Invalid wrapper");
         }
 
-        public List<E.CEContentType> LoadFolderClasses(E.CEContentType batchClass)
+        public List<CEContentType> LoadFolderClasses(CEContentType batchClass)
         {
             SendText("LoadFolderClasses" + "::" + batchClass.Name);
             object objRes = null;
@@ -445,12 +444,12 @@ namespace CEConnectorKC
                 {
                     String temp;
                     temp = isr.ReadLine();
-                    objRes = HandleResponse<List<E.CEContentType>>(temp);
+                    objRes = HandleResponse<List<CEContentType>>(temp);
                     if (objRes != null)
                     {
-                        foreach (var ct in objRes as List<E.CEContentType>)
+                        foreach (var ct in objRes as List<CEContentType>)
                             ct.Parent = batchClass;
-                        return objRes as List<E.CEContentType>;
+                        return objRes as List<CEContentType>;
                     }
                 }
                 else
@@ -459,7 +458,7 @@ namespace CEConnectorKC
             throw new Exception("Invalid wrapper");
         }
 
-        private KcBatchStruct ExportBatch(KcBatchStruct batchStruct, E.ExportSettings settings)
+        private KcBatchStruct ExportBatch(KcBatchStruct batchStruct, ExportSettings settings)
         {
             SendText("ExportBatch" + "::1::" + ObjectToString(settings) + "::" + ObjectToString(batchStruct));
 
@@ -500,7 +499,7 @@ namespace CEConnectorKC
             throw new Exception("Invalid wrapper");
         }
 
-        public void SetFields(KcBatchStruct batchStruct, E.ExportSettings settings)
+        public void SetFields(KcBatchStruct batchStruct, ExportSettings settings)
         {
             SendText("SetFields" + "::" + ObjectToString(batchStruct) + "::" + ObjectToString(settings));
             object objRes = null;

@@ -2,7 +2,7 @@ using CECommon.Structures;
 using CECommon.Interfaces;
 using System;
 using CEConnectorKC.Structures;
-using E = CEConnectorKC.Settings;
+using CEConnectorKC.Settings;
 using CECommon;
 
 namespace CEConnectorKC
@@ -23,7 +23,7 @@ namespace CEConnectorKC
             this.ct = ct;
         }
 
-        public KcBatchStruct GenerateBatchStruct(IDocumentProcess docProcess, E.ExportSettings exportSettings,
+        public KcBatchStruct GenerateBatchStruct(IDocumentProcess docProcess, ExportSettings exportSettings,
             IFieldPopulator pop)
         {
             var batch = new KcBatchStruct();
@@ -51,7 +51,7 @@ namespace CEConnectorKC
                 batch.StatsExportDocs.Add(GeneratePageStruct(page, null, null));
         }
 
-        private void ImportWithDocument(IDocumentProcess docProcess, KcBatchStruct batch, E.ExportSettings exportSettings)
+        private void ImportWithDocument(IDocumentProcess docProcess, KcBatchStruct batch, ExportSettings exportSettings)
         {
             String docClassName = null;
             String formTypeName = null;
@@ -79,7 +79,7 @@ namespace CEConnectorKC
         /// </summary>
         /// <param name="batch"></param>
         /// <param name="exportSettings"></param>
-        private void AddFieldLinks(KcBatchStruct batch, E.ExportSettings exportSettings, IFieldPopulator pop,
+        private void AddFieldLinks(KcBatchStruct batch, ExportSettings exportSettings, IFieldPopulator pop,
             IDocumentProcess docProcess)
         {
             foreach (var item in exportSettings.BatchClass.FieldLinks)
