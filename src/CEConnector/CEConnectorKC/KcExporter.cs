@@ -316,7 +316,7 @@ namespace CEConnectorKC
             return JsonConvert.SerializeObject(obj, jsonSettings);
         }
 
-        public object StringToObject<T>(string base64String)
+        public object StringToObject<T>(string jsonString)
         {
             try
             {
@@ -329,13 +329,13 @@ namespace CEConnectorKC
                     TypeNameHandling = TypeNameHandling.Auto,
                     ObjectCreationHandling = ObjectCreationHandling.Replace,
                 };
-                return JsonConvert.DeserializeObject<T>(base64String, jsonSettings);
+                return JsonConvert.DeserializeObject<T>(jsonString, jsonSettings);
             }
             catch (Exception ex)
             {
-                progress.Report(new ProgressMessage(base64String.Replace(";;;", Environment.NewLine), processId,
+                progress.Report(new ProgressMessage(jsonString.Replace(";;;", Environment.NewLine), processId,
                     ProgressTypes.Warning));
-                throw new Exception(base64String);
+                throw new Exception(jsonString);
             }
         }
 
@@ -397,8 +397,8 @@ namespace CEConnectorKC
                     var result = objRes as List<CEContentType>;
                     if (result != null)
                     {
-                        foreach (var ct in result)
-                            ct.Parent = batchClass;
+                        foreach (var contentType in result)
+                            contentType.Parent = batchClass;
                         return result;
                     }
                 }
@@ -423,8 +423,8 @@ namespace CEConnectorKC
                     objRes = HandleResponse<List<CEContentType>>(temp);
                     if (objRes != null)
                     {
-                        foreach (var ct in objRes as List<CEContentType>)
-                            ct.Parent = docClass;
+                        foreach (var contentType in objRes as List<CEContentType>)
+                            contentType.Parent = docClass;
                         return objRes as List<CEContentType>;
                     }
                 }
@@ -447,8 +447,8 @@ namespace CEConnectorKC
                     objRes = HandleResponse<List<CEContentType>>(temp);
                     if (objRes != null)
                     {
-                        foreach (var ct in objRes as List<CEContentType>)
-                            ct.Parent = batchClass;
+                        foreach (var contentType in objRes as List<CEContentType>)
+                            contentType.Parent = batchClass;
                         return objRes as List<CEContentType>;
                     }
                 }
