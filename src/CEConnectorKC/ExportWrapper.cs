@@ -399,9 +399,9 @@ namespace CEConnectorKC
                     {
                         // Just checking for batch class check permission
                         Kofax.AscentCaptureModule.BatchClass permissionBC = m_oApp.BatchClasses[batchClass.Name];
-                        CEContentType cEContentType = new CEContentType(batchClass.Name);
-                        batchClasses.Add(cEContentType);
-                        cEContentType.AvailableFields = LoadBatchFields(batchClass);
+                        CEContentType contentType = new CEContentType(batchClass.Name);
+                        batchClasses.Add(contentType);
+                        contentType.AvailableFields = LoadBatchFields(batchClass);
                         Marshal.FinalReleaseComObject(batchClass);
                         batchClass = null;
                     }
@@ -438,9 +438,9 @@ namespace CEConnectorKC
                         XmlNodeList docClassNodes = bcXMLDoc.SelectNodes("AscentCaptureSetup/DocumentClasses/DocumentClass");
                         foreach (XmlNode docClassNode in docClassNodes)
                         {
-                            CEContentType cEContentType = new CEContentType(docClassNode.Attributes["Name"].Value);
-                            cEContentType.AvailableFields = LoadDocumentFields(appbc, cEContentType.Name);
-                            documentClasses.Add(cEContentType);
+                            CEContentType contentType = new CEContentType(docClassNode.Attributes["Name"].Value);
+                            contentType.AvailableFields = LoadDocumentFields(appbc, contentType.Name);
+                            documentClasses.Add(contentType);
                         }
                         Marshal.FinalReleaseComObject(appbc);
                         appbc = null;
@@ -508,9 +508,9 @@ namespace CEConnectorKC
                     XmlNodeList fldClassNodes = bcXMLDoc.SelectNodes("AscentCaptureSetup/FolderClasses/FolderClass");
                     foreach (XmlNode folderClassNode in fldClassNodes)
                     {
-                        CEContentType cEContentType = new CEContentType(folderClassNode.Attributes["Name"].Value);
-                        cEContentType.AvailableFields = LoadFolderFields(appbc, cEContentType.Name);
-                        folderClasses.Add(cEContentType);
+                        CEContentType contentType = new CEContentType(folderClassNode.Attributes["Name"].Value);
+                        contentType.AvailableFields = LoadFolderFields(appbc, contentType.Name);
+                        folderClasses.Add(contentType);
                     }
                 }
             }
@@ -544,10 +544,10 @@ namespace CEConnectorKC
             {
                 if (docClassNode.Attributes["Name"].Value.Equals(documentClass))
                 {
-                    XmlNodeList formTypeNodes = docClassNode.SelectNodes("IndexFieldDefinitions/IndexFieldDefinition");
-                    foreach (XmlNode formTypeNode in formTypeNodes)
+                    XmlNodeList fieldNodes = docClassNode.SelectNodes("IndexFieldDefinitions/IndexFieldDefinition");
+                    foreach (XmlNode fieldNode in fieldNodes)
                     {
-                        docFields.Add(formTypeNode.Attributes["Name"].Value);
+                        docFields.Add(fieldNode.Attributes["Name"].Value);
                     }
                 }
             }
@@ -563,10 +563,10 @@ namespace CEConnectorKC
             {
                 if (fldClassNode.Attributes["Name"].Value.Equals(folderClass))
                 {
-                    XmlNodeList formTypeNodes = fldClassNode.SelectNodes("IndexFieldDefinitions/IndexFieldDefinition");
-                    foreach (XmlNode formTypeNode in formTypeNodes)
+                    XmlNodeList fieldNodes = fldClassNode.SelectNodes("IndexFieldDefinitions/IndexFieldDefinition");
+                    foreach (XmlNode fieldNode in fieldNodes)
                     {
-                        folderFields.Add(formTypeNode.Attributes["Name"].Value);
+                        folderFields.Add(fieldNode.Attributes["Name"].Value);
                     }
                 }
             }
@@ -587,8 +587,8 @@ namespace CEConnectorKC
             {
                 if (Path.GetExtension(sFile).ToLower().Equals(".jpg") || Path.GetExtension(sFile).ToLower().Equals(".jpeg"))
                 {
-                    BackupConverter bc = new BackupConverter();
-                    bc.NormalizeJpeg(sFile);
+                    BackupConverter backupConverter = new BackupConverter();
+                    backupConverter.NormalizeJpeg(sFile);
                 }
                 int countBefore = activeBatch.DocumentCount;
                 pages = activeBatch.ImportFile(sFile);
@@ -610,8 +610,8 @@ namespace CEConnectorKC
                 // Problem with image, first attempt failed, lets try to import converted files
                 try
                 {
-                    BackupConverter bc = new BackupConverter();
-                    List<string> convertedFiles = bc.ConvertFile(sFile);
+                    BackupConverter backupConverter = new BackupConverter();
+                    List<string> convertedFiles = backupConverter.ConvertFile(sFile);
                     if (convertedFiles == null) throw;
                     foreach (var convFile in convertedFiles)
                     {
