@@ -97,8 +97,7 @@ namespace CEConnectorKC
         {
             try
             {
-                string serializedJson = JsonConvert.SerializeObject(obj, jsonSettings);
-                return serializedJson;
+                return JsonConvert.SerializeObject(obj, jsonSettings);
             }
             catch (Exception e)
             {
@@ -110,8 +109,7 @@ namespace CEConnectorKC
         {
             try
             {
-                object o = JsonConvert.DeserializeObject(jsonString, objectType, jsonSettings);
-                return o;
+                return JsonConvert.DeserializeObject(jsonString, objectType, jsonSettings);
             }
             catch (Exception e)
             {
