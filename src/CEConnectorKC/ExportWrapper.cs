@@ -193,7 +193,7 @@ namespace CEConnectorKC
             passWord = password;
             try
             {
-                RegistryKey captureRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\wow6432node\Kofax Image Products\Ascent Capture\3.0");
+                RegistryKey captureRegistryKey = Registry.LocalMachine.OpenSubKey(KcExporter.AbsAscentRegistryLocation);
                 if (captureRegistryKey != null)
                 {
                     string kofaxCaptureVersion = captureRegistryKey.GetValue("CurrentVersion") as string;
